@@ -101,7 +101,7 @@ namespace ZennoTo.WatchdogService.Actions
 			} while (!m_mreStop.WaitOne(m_checkInterval));
 		}
 
-		protected static string FullPath(string fileName)
+		internal static string FullPath(string fileName)
 		{
 			return Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), fileName);
 		}

@@ -1,11 +1,11 @@
 using System.Diagnostics;
-using System.IO;
 using System.Reflection;
 using System.Threading;
 using ElneBex;
 using ZennoTo.BaseComponents;
 using ZennoTo.Interop;
 using ZennoTo.WatchdogService.Configuration;
+using ZennoTo.WatchdogService.Actions;
 using ZennoTo.MonitoringManager.Configuration;
 using ZennoTo.MonitoringManager.Recoveries;
 
@@ -67,7 +67,7 @@ namespace ZennoTo.WatchdogService.Recoveries
 				case RecoveryType.Custom:
 					{
 						MMRecoveryCustom rc = (MMRecoveryCustom)m_recovery;
-						ICustomRecovery recovery = (ICustomRecovery)Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), rc.DLL)).CreateInstance(rc.ClassName);
+						ICustomRecovery recovery = (ICustomRecovery)Assembly.LoadFrom(WSAction.FullPath(rc.DLL)).CreateInstance(rc.ClassName);
 						detail.Message = string.Format("{0} in {1}", rc.ClassName, rc.DLL);
 						return recovery.ExecuteRecovery(m_targetServer.IPAddress);
 					}
