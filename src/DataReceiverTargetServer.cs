@@ -21,25 +21,29 @@ namespace ZennoTo.WatchdogService.DataTransfer
 
 		public void ListenV4(int port)
 		{
-			Listen(new TcpListener(IPAddress.Any, port));
+			Listen(IPAddress.Any, port);
 		}
 
 		public void ListenV6(int port)
 		{
-			TcpListener listener = new TcpListener(IPAddress.IPv6Any, port);
-			listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
-			Listen(listener);
+			Listen(IPAddress.IPv6Any, port);
 		}
 
-		private void Listen(TcpListener listener)
+		private void Listen(IPAddress address, int port)
 		{
+			TcpListener listener;
 			try
 			{
+				listener = new TcpListener(address, port);
+				if (AddressFamily.InterNetworkV6 == address.AddressFamily)
+				{
+					listener.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
+				}
 				listener.Start();
 			}
 			catch (Exception e)
 			{
-				m_log.Write((int)LogLevel.Error, string.Format("Receiver cannot listen on {0} : {1}", listener.LocalEndpoint, e.Message), "DataReceiverTargetServer::Listen");
+				m_log.Write((int)LogLevel.Error, string.Format("Receiver cannot listen on {0} port {1} : {2}", address, port, e.Message), "DataReceiverTargetServer::Listen");
 				return;
 			}
 			Thread th = new Thread(Receive);

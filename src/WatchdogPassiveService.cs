@@ -511,6 +511,8 @@ namespace WatchdogPassiveService
 			}
 			catch (Exception e)
 			{
+				// Forgets the stored write time, so the next pass reads the settings again.
+				m_serverConfigLastUpdate = DateTime.MinValue;
 				WatchdogGlobal.g_log.Write((int)LogLevel.Information, string.Format("Error : {0}", e.ToString()), "WatchdogPassiveService::ReadServerConfig");
 				return false;
 			}

@@ -95,6 +95,24 @@ namespace WatchdogPassiveService.Tests
 			Assert.Equal(length, Harness.Log().Length);
 		}
 
+		[Theory]
+		[InlineData("unreadable", "19201")]
+		[InlineData(null, "70000")]
+		public void ChecksStartEvenWhenTheFirstPassFails(string handover, string port)
+		{
+			string request = Path.Combine(Harness.Folder, "reboot.request");
+			File.Delete(request);
+			if (null != handover)
+			{
+				File.WriteAllText(request, handover);
+			}
+			Service service = Harness.Start(Harness.Settings(Open).Replace("Port=\"19201\"", "Port=\"" + port + "\""));
+			string result = Harness.WaitFor("ActionName=Open,");
+			service.Stop();
+			File.Delete(request);
+			Assert.NotNull(result);
+		}
+
 		static void Send(IPAddress address, string text)
 		{
 			using (TcpClient client = new TcpClient(address.AddressFamily))
